@@ -97,7 +97,6 @@ namespace PaintDotNet.Effects
             Name = name;
             Image = image;
             SubMenuName = subMenuName;
-            Options = options;
         }
 
         public string Name { get; }
@@ -105,8 +104,6 @@ namespace PaintDotNet.Effects
         public Image Image { get; }
 
         public string SubMenuName { get; }
-
-        public EffectFlags Options { get; }
 
         public EffectEnvironmentParameters EnvironmentParameters { get; set; } = new EffectEnvironmentParameters ();
 
