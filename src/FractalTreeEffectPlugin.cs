@@ -216,9 +216,9 @@ namespace FractalTreeEffect
             // String names must match PropertyNames members. Angle B, length B and colour turn
             // read-only while their checkbox is ticked.
             var rules = new List<PropertyCollectionRule> {
-                new ReadOnlyBoundToBooleanRule ("UIAngleB", "UILinkAngle", false),
-                new ReadOnlyBoundToBooleanRule ("UILengthB", "UILinkLength", false),
-                new ReadOnlyBoundToBooleanRule ("UIColor", "UIPalette", false)
+                new ReadOnlyBoundToBooleanRule ("UIAngleB", "UILinkAngle", true),
+                new ReadOnlyBoundToBooleanRule ("UILengthB", "UILinkLength", true),
+                new ReadOnlyBoundToBooleanRule ("UIColor", "UIPalette", true)
             };
 
             return new PropertyCollection (props, rules);
@@ -570,6 +570,7 @@ namespace FractalTreeEffect
                 }
 
                 // Create pen
+                pen1?.Dispose ();
                 pen1 = new Pen (Pen1Color, 1);
                 pen1.LineJoin = LineJoin.Round;
                 // Case 0 (None) keeps the default flat caps.

@@ -141,6 +141,7 @@ namespace FractalTreeEffect.Tests
                 ("UIColor", "UIPalette") })
             {
                 Host host = NewHost ();
+                Assert.False (host.Properties[target].ReadOnly);
                 host.Apply (target + "=1");
                 host.Apply (box + "=true");
                 Assert.True (host.Properties[target].ReadOnly);

@@ -164,7 +164,7 @@ namespace PaintDotNet.PropertySystem
     }
 
     /// <summary>
-    /// The target is read-only while the boolean source is true, or while it is false if inverse.
+    /// The target is read-only while the boolean source is false, or while it is true if inverse.
     /// </summary>
     public class ReadOnlyBoundToBooleanRule : PropertyCollectionRule
     {
@@ -181,7 +181,7 @@ namespace PaintDotNet.PropertySystem
 
         protected internal override void Apply (PropertyCollection properties)
         {
-            properties[targetPropertyName].ReadOnly = (bool) properties[sourcePropertyName].Value != inverse;
+            properties[targetPropertyName].ReadOnly = (bool) properties[sourcePropertyName].Value == inverse;
         }
     }
 }
