@@ -15,7 +15,7 @@ namespace FractalTreeEffect
     [PluginSupportInfo(typeof(PluginSupportInfo), DisplayName = "Fractal tree")]
     public class FractalTreeEffectPlugin : PropertyBasedEffect
     {
-        public static string CICC = System.Globalization.CultureInfo.CurrentUICulture.EnglishName;
+        public static string UICultureEnglishName = System.Globalization.CultureInfo.CurrentUICulture.EnglishName;
 
         // UI values
         private int UILevel;
@@ -51,18 +51,18 @@ namespace FractalTreeEffect
         private ColorBgra Pen2Color;
 
         /// <summary>
-        /// Chosen from CICC at the moment it is read. The constructor and the dialog title both use
-        /// it.
+        /// Chosen from UICultureEnglishName at the moment it is read. The constructor and the dialog
+        /// title both use it.
         /// </summary>
         public static string StaticName
         {
             get
             {
-                if (CICC == "French")
+                if (UICultureEnglishName == "French")
                 {
                     return "Arbre fractal incurvé";
                 }
-                else if (CICC == "Russian")
+                else if (UICultureEnglishName == "Russian")
                 {
                     return "Фрактальное ветвящееся дерево";
                 }
@@ -82,8 +82,8 @@ namespace FractalTreeEffect
         }
 
         /// <summary>
-        /// Matches on CultureInfo.Name rather than CICC, so the French and Russian text appears
-        /// only when the name is exactly "fr" or "ru".
+        /// Matches on CultureInfo.Name rather than UICultureEnglishName, so the French and Russian
+        /// text appears only when the name is exactly "fr" or "ru".
         /// </summary>
         public static string StaticDescription
         {
@@ -105,11 +105,11 @@ namespace FractalTreeEffect
         {
             get
             {
-                if (CICC == "French")
+                if (UICultureEnglishName == "French")
                 {
                     return "Copyright © 2018 par MelraRio\nTous droits réservés.";
                 }
-                else if (CICC == "Russian")
+                else if (UICultureEnglishName == "Russian")
                 {
                     return "Copyright ©MelraRio, 2018\nВсе права защищены.";
                 }
@@ -254,7 +254,7 @@ namespace FractalTreeEffect
             // Looked up once so every language branch can rename the four end-cap choices.
             PropertyControlInfo UIEndCapsOptionsControl = configUI.FindControlForPropertyName (PropertyNames.UIEndCaps);
 
-            if (CICC == "French")
+            if (UICultureEnglishName == "French")
             {
                 configUI.SetPropertyControlValue (PropertyNames.UILevel, ControlInfoPropertyNames.DisplayName,
                     "Niveau     (plus grand = plus lent)");
@@ -297,7 +297,7 @@ namespace FractalTreeEffect
                 configUI.SetPropertyControlValue (PropertyNames.UIShadow, ControlInfoPropertyNames.Description,
                     "Ajouer une ombre");
             }
-            else if (CICC == "Russian")
+            else if (UICultureEnglishName == "Russian")
             {
                 configUI.SetPropertyControlValue (PropertyNames.UILevel, ControlInfoPropertyNames.DisplayName,
                     "Уровень     (медленнее при увеличении)");

@@ -10,7 +10,8 @@ using Xunit;
 
 namespace FractalTreeEffect.Tests
 {
-    // One class, so that no two tests run at once: the language test changes the static CICC.
+    // One class, so that no two tests run at once: the language test changes the static
+    // UICultureEnglishName.
     public class EffectTests
     {
         private static readonly ColorBgra Black = ColorBgra.FromOpaqueInt32 (0);
@@ -66,9 +67,9 @@ namespace FractalTreeEffect.Tests
         }
 
         [Fact]
-        public void Dialog_speaks_the_language_of_CICC ()
+        public void Dialog_speaks_the_language_of_the_UI_culture ()
         {
-            string before = FractalTreeEffectPlugin.CICC;
+            string before = FractalTreeEffectPlugin.UICultureEnglishName;
             try
             {
                 foreach (var (language, level, square) in new[] {
@@ -76,7 +77,7 @@ namespace FractalTreeEffect.Tests
                     ("Russian", "Уровень     (медленнее при увеличении)", "Квадрат"),
                     ("German", "Level     (higher = slower)", "Square") })
                 {
-                    FractalTreeEffectPlugin.CICC = language;
+                    FractalTreeEffectPlugin.UICultureEnglishName = language;
                     Host host = NewHost ();
                     Assert.Equal (level, host.ConfigUI.FindControlForPropertyName ("UILevel")
                         .ControlValues[ControlInfoPropertyNames.DisplayName]);
@@ -91,7 +92,7 @@ namespace FractalTreeEffect.Tests
             }
             finally
             {
-                FractalTreeEffectPlugin.CICC = before;
+                FractalTreeEffectPlugin.UICultureEnglishName = before;
             }
         }
 
