@@ -392,10 +392,10 @@ namespace FractalTreeEffect
             // Add help button to effect UI
             props[ControlInfoPropertyNames.WindowHelpContentType].Value = WindowHelpContentType.PlainText;
             var version = Assembly.GetExecutingAssembly().GetName().Version;
-            var dd =
+            var versionAndDescription =
                 $" V{version.Major}.{version.Minor}.{version.Build}.{version.Revision}\n\n{StaticDescription}\n";
             props[ControlInfoPropertyNames.WindowTitle].Value = StaticName;
-            props[ControlInfoPropertyNames.WindowHelpContent].Value = StaticName + dd + "\n" + StaticCopyright;
+            props[ControlInfoPropertyNames.WindowHelpContent].Value = StaticName + versionAndDescription + "\n" + StaticCopyright;
             base.OnCustomizeConfigUIWindowProperties(props);
         }
 
@@ -502,7 +502,7 @@ namespace FractalTreeEffect
             CurrentColors = new ColorBgra[96];
 
             // Fetched even when the palette option is off.
-            var ColorPalService = Services.GetService<IPalettesService>().CurrentPalette;
+            var palette = Services.GetService<IPalettesService>().CurrentPalette;
             // Colors from the palette if that option exist has to be used
             if (UIPalette)
             {
@@ -514,13 +514,13 @@ namespace FractalTreeEffect
                 // Skip opaque white entries once white has appeared after the first colors
                 for (int i = 0; i < 96; i++)
                 {
-                    if (i > 2 && ColorPalService[i].A == 255 && ColorPalService[i].R == 255 &&
-                        ColorPalService[i].G == 255 && ColorPalService[i].B == 255)
+                    if (i > 2 && palette[i].A == 255 && palette[i].R == 255 &&
+                        palette[i].G == 255 && palette[i].B == 255)
                         white_rep = true;
-                    if (ColorPalService[i].A != 255 || ColorPalService[i].R != 255 || ColorPalService[i].G != 255 ||
-                        ColorPalService[i].B != 255 || !white_rep)
+                    if (palette[i].A != 255 || palette[i].R != 255 || palette[i].G != 255 ||
+                        palette[i].B != 255 || !white_rep)
                     {
-                        CurrentColors[nbcol] = ColorPalService[i];
+                        CurrentColors[nbcol] = palette[i];
                         nbcol++;
                     }
                 }
@@ -560,7 +560,7 @@ namespace FractalTreeEffect
                 // to device_rect, and leaving it unticked keeps the aspect ratio.
                 if (!fullArea)
                     // Don't distort: ensure world_rect has the same aspect ratio as device_rect
-                    SetTransformationWithoutDisortion (gr, world_rect, device_rect,
+                    SetTransformationWithoutDistortion (gr, world_rect, device_rect,
                         UIInvertH, !UIInvertV);
                 else
                     // Distort: don't care that that world_rect has different aspect ratio than device_rect
@@ -720,7 +720,7 @@ namespace FractalTreeEffect
         }
 
         // Set the transformation we need to draw the full tree
-        private void SetTransformationWithoutDisortion (Graphics gr, RectangleF world_rect, RectangleF device_rect,
+        private void SetTransformationWithoutDistortion (Graphics gr, RectangleF world_rect, RectangleF device_rect,
             bool invert_x, bool invert_y)
         {
             // Example: world 200×100 (aspect 2) on a device of 800×600 (aspect 1.33). The world is
