@@ -175,7 +175,7 @@ namespace FractalTreeEffect
             // Forced opaque because UIColor is stored as a 24-bit opaque int (0..16777215). Alpha
             // comes from UITransp at render time.
             var cp = EnvironmentParameters.PrimaryColor;
-            cp.A = (byte) 255;
+            cp.A = 255;
 
             // UILevel 1..25: a level of n draws up to 2^(n+1)-1 segments, so 15 gives 65535 and 25
             // gives 67108863. Lengths are percentages, 1..200, so values above 100 make each child
@@ -419,7 +419,7 @@ namespace FractalTreeEffect
             UIInvertH = newToken.GetProperty<BooleanProperty>(PropertyNames.UIInvertH).Value;
             UIInvertV = newToken.GetProperty<BooleanProperty>(PropertyNames.UIInvertV).Value;
             // The choice value is the enum itself, so the cast yields its ordinal 0..3.
-            UIEndCaps = (byte) (int) newToken.GetProperty<StaticListChoiceProperty>(PropertyNames.UIEndCaps).Value;
+            UIEndCaps = (int) newToken.GetProperty<StaticListChoiceProperty>(PropertyNames.UIEndCaps).Value;
             UIFullArea = newToken.GetProperty<BooleanProperty>(PropertyNames.UIFullArea).Value;
             UIPalette = newToken.GetProperty<BooleanProperty>(PropertyNames.UIPalette).Value;
             UIColor = ColorBgra.
@@ -469,9 +469,9 @@ namespace FractalTreeEffect
             // Start angle 0 becomes π/2, pointing along world +Y. Because !UIInvertV reaches
             // SetTransformation as invert_y, that direction maps toward the top of the image and
             // the trunk grows upward.
-            float direction = (float)((double) UIStartAngle * Math.PI / 180.0 + Math.PI / 2.0); // Initial angle
-            float angleA = (float)((double) UIAngleA * Math.PI / 180.0); // Angle A
-            float angleB = (float)((double) UIAngleB * Math.PI / 180.0); // Angle B
+            float direction = (float)(UIStartAngle * Math.PI / 180.0 + Math.PI / 2.0); // Initial angle
+            float angleA = (float)(UIAngleA * Math.PI / 180.0); // Angle A
+            float angleB = (float)(UIAngleB * Math.PI / 180.0); // Angle B
             if (UILinkAngle)
             {
                 // Linked angles ignore UIAngleB and mirror angle A, so the tree is symmetric.
@@ -554,17 +554,15 @@ namespace FractalTreeEffect
                 gr.SmoothingMode = SmoothingMode.AntiAlias;	// Anti Aliasing
 
                 // Calculate transformation from world to device
-                bool fullArea;
-                fullArea = UIFullArea;
                 // zoom_image is always true here, so ticking full area always stretches the bounds
                 // to device_rect, and leaving it unticked keeps the aspect ratio.
-                if (!fullArea)
+                if (!UIFullArea)
                     // Don't distort: ensure world_rect has the same aspect ratio as device_rect
                     SetTransformationWithoutDistortion (gr, world_rect, device_rect,
                         UIInvertH, !UIInvertV);
                 else
                     // Distort: don't care that that world_rect has different aspect ratio than device_rect
-                if (fullArea == zoom_image)
+                if (UIFullArea == zoom_image)
                 {
                     SetTransformation (gr, world_rect, device_rect, UIInvertH, !UIInvertV);
                 }
@@ -706,7 +704,7 @@ namespace FractalTreeEffect
                     palcolor = 0;	// Back to first when reaching max
             }
 
-            pen1.Width = (Distance (p1, p2)) * start_thickness;
+            pen1.Width = Distance (p1, p2) * start_thickness;
             gr.DrawLine (pen1, p1, p2);
 
             // Sub levels drawn if wanted
