@@ -160,7 +160,7 @@ namespace FractalTreeEffect
         }
 
         /// <summary>
-        /// Declaration order gives the ordinals 0..3 that the end-cap switch in PreRender matches.
+        /// Declaration order gives the ordinals 0..3 that UIEndCaps holds.
         /// </summary>
         public enum UIEndCapsOptions
         {
@@ -202,7 +202,8 @@ namespace FractalTreeEffect
                 new BooleanProperty (PropertyNames.UIInvertH, false),
                 new BooleanProperty (PropertyNames.UIInvertV, false),
 
-                StaticListChoiceProperty.CreateForEnum<UIEndCapsOptions> (PropertyNames.UIEndCaps, 0, false),
+                StaticListChoiceProperty.CreateForEnum<UIEndCapsOptions> (PropertyNames.UIEndCaps,
+                    UIEndCapsOptions.UIEndCapsNone, false),
 
                 new BooleanProperty (PropertyNames.UIFullArea, false),
 
@@ -512,7 +513,7 @@ namespace FractalTreeEffect
                 bool white_rep = false;	// if white 2^nd color, pass
                 nbcol = 0;
                 // Skip opaque white entries once white has appeared after the first colors
-                for (int i = 0; i < 96; i++)
+                for (int i = 0; i < CurrentColors.Length; i++)
                 {
                     if (i > 2 && palette[i].A == 255 && palette[i].R == 255 &&
                         palette[i].G == 255 && palette[i].B == 255)
@@ -571,18 +572,18 @@ namespace FractalTreeEffect
                 pen1?.Dispose ();
                 pen1 = new Pen (Pen1Color, 1);
                 pen1.LineJoin = LineJoin.Round;
-                // Case 0 (None) keeps the default flat caps.
-                switch (UIEndCaps)
+                // None keeps the default flat caps.
+                switch ((UIEndCapsOptions) UIEndCaps)
                 {
-                    case 1: // Round
+                    case UIEndCapsOptions.UIEndCapsRound:
                         pen1.StartCap = LineCap.Round;
                         pen1.EndCap = LineCap.Round;
                         break;
-                    case 2: // Triangle
+                    case UIEndCapsOptions.UIEndCapsTriangle:
                         pen1.StartCap = LineCap.Triangle;
                         pen1.EndCap = LineCap.Triangle;
                         break;
-                    case 3: // Square
+                    case UIEndCapsOptions.UIEndCapsSquare:
                         pen1.StartCap = LineCap.Square;
                         pen1.EndCap = LineCap.Square;
                         break;
